@@ -1,0 +1,9 @@
+namespace TALTALOR.Logical.EX
+{
+    internal enum ExchangeNotificationState
+    {
+        Unknow,
+        Idle,
+        InTransit,
+    }
+}
