@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Cimetrix.CimControlFramework.Configuration;
 using Cimetrix.CimControlFramework.Equipment.Components;
 using Cimetrix.CimControlFramework.Equipment.Modules;
@@ -39,7 +40,7 @@ namespace TALTALOR.EquipmentControl
                     parameters[pair[0]] = new AValue(pair.Length > 1 ? pair[1] : string.Empty);
                 Response response = ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostRequest(words[0], words[1], parameters);
                 Console.WriteLine(response == null ? $"{words[0]}.{words[1]} no response"
-                    : string.Join(" ", new[] { $"{words[0]}.{words[1]} {response.Code}", response.Message.Replace('\n', ' ').Trim() }
+                    : string.Join(" ", new[] { $"{words[0]}.{words[1]} {response.Code}", Regex.Replace(response.Message, @"\s+", " ").Trim() }
                         .Concat(response.Context.Select(pair => pair.Key + "=" + pair.Value)).Where(text => text.Length > 0)));
             }
         }

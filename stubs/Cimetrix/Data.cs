@@ -1,6 +1,7 @@
 // Stand-in for the Cimetrix host (CIMControlFramework): collection events and data variables sent to the host, printed one line each.
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Cimetrix.CimControlFramework.Common.Events;
 
 namespace Cimetrix.CimControlFramework.Common.Events
@@ -41,7 +42,8 @@ namespace Cimetrix.CimControlFramework.Data
     {
         public void TriggerEvent(Event collectionEvent, params DataVariable[] variables)
         {
-            Console.WriteLine(string.Join(" ", new[] { "EVENT", collectionEvent.Name }.Concat(variables.Select(v => v.Name + "=" + v.Value))));
+            string line = string.Join(" ", new[] { "EVENT", collectionEvent.Name }.Concat(variables.Select(v => v.Name + "=" + v.Value)));
+            Console.WriteLine(Regex.Replace(line, @"\s*[\r\n]+\s*", " ").Trim());
         }
     }
 }
