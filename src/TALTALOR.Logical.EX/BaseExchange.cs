@@ -215,7 +215,12 @@ namespace TALTALOR.Logical.EX
                                         // move the material from the robot to the station
                                         Substrate.MoveSubstrate(ServiceLocator<IMaterialTrackingClientService, MaterialTrackingClientService>.Service, dstMaterial.Name, location.Name);
                                     }
-                                    else Log.WriteIfEnabled(LogCategory.SWAP, this.Name, "Swap robot arm was unoccupied");
+                                    else
+                                    {
+                                        Log.WriteIfEnabled(LogCategory.SWAP, this.Name, "Swap robot arm was unoccupied");
+                                        // the robot picked the station's material all the same
+                                        Substrate.MoveSubstrate(ServiceLocator<IMaterialTrackingClientService, MaterialTrackingClientService>.Service, srcMaterial.Name, robotLocation.Name);
+                                    }
                                 }
                                 else
                                 {

@@ -21,13 +21,12 @@ namespace TALTALOR.Logical.EX
             string arm = r.GetText("Arm");
             string station = r.GetText("Station");
             string slot = r.GetText("Slot");
-            if (arm == null || station == null || slot == null)
+            if (arm == null || station == null || !int.TryParse(slot, out int slotNumber))
             {
-                response = r.Unhandled(Name, "Arm, Station and Slot are needed.");
+                response = r.Unhandled(Name, "Arm, Station and Slot (a whole number) are needed.");
             }
             else
             {
-                int slotNumber = int.Parse(slot);
                 Func<ICommandResult> command;
                 if (service == _efemRobotPick)
                     command = () => PerformPick(EfemRobot, arm, station, slotNumber);
@@ -53,14 +52,12 @@ namespace TALTALOR.Logical.EX
             string sourceSlot = r.GetText("SourceSlot");
             string targetStation = r.GetText("TargetStation");
             string targetSlot = r.GetText("TargetSlot");
-            if (arm == null || sourceStation == null || sourceSlot == null || targetStation == null || targetSlot == null)
+            if (arm == null || sourceStation == null || !int.TryParse(sourceSlot, out int source) || targetStation == null || !int.TryParse(targetSlot, out int target))
             {
-                response = r.Unhandled(Name, "Arm, SourceStation, SourceSlot, TargetStation and TargetSlot are needed.");
+                response = r.Unhandled(Name, "Arm, SourceStation, SourceSlot, TargetStation and TargetSlot (slots are whole numbers) are needed.");
             }
             else
             {
-                int source = int.Parse(sourceSlot);
-                int target = int.Parse(targetSlot);
                 response = r.Answer(Name, EnqueueCommand(() => PerformTran(arm, sourceStation, source, targetStation, target), "Tran").WaitForCompletion());
             }
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);

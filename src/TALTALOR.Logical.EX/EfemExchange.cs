@@ -140,7 +140,7 @@ namespace TALTALOR.Logical.EX
                 if (result.Failed) return LogError(LogCategory.ERROR, Name, result.ErrorCode);
                 else
                 {
-                    Aligner.Align((float)Angle).WaitForCompletion();
+                    result = Aligner.Align((float)Angle).WaitForCompletion();
                     return result;
                 }
             }

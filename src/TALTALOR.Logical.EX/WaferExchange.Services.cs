@@ -13,9 +13,12 @@ namespace TALTALOR.Logical.EX
         {
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "TransferFromLoadPortToAligner --->>>");
             Request r = e.Request;
-            double angle = double.Parse(r.GetText("Angle", "0"), CultureInfo.InvariantCulture);
-            Response response = TransferWithLoadPortAndSlot(r,
-                (loadPort, slot) => mEfemExchange.TransferFromLoadPortToAligner(loadPort, slot, angle).WaitForCompletion());
+            Response response;
+            if (!double.TryParse(r.GetText("Angle", "0"), NumberStyles.Float, CultureInfo.InvariantCulture, out double angle))
+                response = r.Unhandled(Name, "Angle is a number.");
+            else
+                response = TransferWithLoadPortAndSlot(r,
+                    (loadPort, slot) => mEfemExchange.TransferFromLoadPortToAligner(loadPort, slot, angle).WaitForCompletion());
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);
         }
 
@@ -32,9 +35,11 @@ namespace TALTALOR.Logical.EX
         {
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "TransferFromArmToLoadPort --->>>");
             Request r = e.Request;
-            ICommandResult result = mEfemExchange.TransferFromArmToLoadPort(r.GetText("LoadPort", "LP1"), int.Parse(r.GetText("Slot", "1")),
-                r.GetText("Arm", "A")).WaitForCompletion();
-            Response response = r.Answer(Name, result);
+            Response response;
+            if (!int.TryParse(r.GetText("Slot", "1"), out int slot))
+                response = r.Unhandled(Name, "Slot is a whole number.");
+            else
+                response = r.Answer(Name, mEfemExchange.TransferFromArmToLoadPort(r.GetText("LoadPort", "LP1"), slot, r.GetText("Arm", "A")).WaitForCompletion());
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);
         }
 
@@ -45,12 +50,18 @@ namespace TALTALOR.Logical.EX
         {
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "TransferFromStageToLoadPort --->>>");
             Request r = e.Request;
-            ICommandResult result = PrepareUnload();
-            if (result.Succeeded)
-                result = mEfemExchange.TransferFromPMToLoadPort(r.GetText("LoadPort", "LP1"), int.Parse(r.GetText("Slot", "1"))).WaitForCompletion();
-            if (result.Succeeded)
-                result = Unload();
-            Response response = r.Answer(Name, result);
+            Response response;
+            if (!int.TryParse(r.GetText("Slot", "1"), out int slot))
+                response = r.Unhandled(Name, "Slot is a whole number.");
+            else
+            {
+                ICommandResult result = PrepareUnload();
+                if (result.Succeeded)
+                    result = mEfemExchange.TransferFromPMToLoadPort(r.GetText("LoadPort", "LP1"), slot).WaitForCompletion();
+                if (result.Succeeded)
+                    result = Unload();
+                response = r.Answer(Name, result);
+            }
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);
         }
 
@@ -70,15 +81,14 @@ namespace TALTALOR.Logical.EX
         }
 
         /// <summary>
-        /// Runs the transfer with the request's LoadPort and Slot; a request without them is unhandled.
+        /// Runs the transfer with the request's LoadPort and Slot; a request without them, or whose Slot is no whole number, is unhandled.
         /// </summary>
         private Response TransferWithLoadPortAndSlot(Request r, Func<string, int, ICommandResult> transfer)
         {
             string loadPort = r.GetText("LoadPort");
-            string slot = r.GetText("Slot");
-            if (loadPort == null || slot == null)
-                return r.Unhandled(Name, "LoadPort and Slot are needed.");
-            return r.Answer(Name, transfer(loadPort, int.Parse(slot)));
+            if (loadPort == null || !int.TryParse(r.GetText("Slot"), out int slot))
+                return r.Unhandled(Name, "LoadPort and Slot (a whole number) are needed.");
+            return r.Answer(Name, transfer(loadPort, slot));
         }
     }
 }

@@ -51,6 +51,17 @@ namespace TALTALOR.Logical.EX.Tests
         }
 
         [Fact]
+        public void Swap_WithAnEmptyOtherArm_TakesTheStationsWafer()
+        {
+            Run("EfemRobot", "Tran", "Arm=A", "SourceStation=LP1", "SourceSlot=1", "TargetStation=LL1", "TargetSlot=1");
+
+            Run("EfemRobot", "Swap", "Arm=A", "Station=LL1", "Slot=1");
+
+            Assert.Equal("CARRIER1/01", At("EfemRobot.A"));
+            Assert.Null(At("LL1"));
+        }
+
+        [Fact]
         public void Swap_WithAnEmptyStation_PlacesTheOtherArmsWafer()
         {
             Run("EfemRobot", "Pick", "Arm=B", "Station=LP1", "Slot=2");
@@ -99,6 +110,18 @@ namespace TALTALOR.Logical.EX.Tests
 
             Assert.Equal("CARRIER1/01", At("LL1"));
             Assert.Contains("EVENT WaferLoadCompleted", Output);
+        }
+
+        [Fact]
+        public void TransferFromArmToStage_RefusesAnEmptyArmAndAFailedPrepareLoad()
+        {
+            Assert.Equal("Material State is error", Fail("WaferExchange", "TransferFromArmToStage", "Arm=A"));
+
+            Build("swap_r_pos=");
+            Run("EfemRobot", "Pick", "Arm=A", "Station=LP1", "Slot=1");
+            Assert.StartsWith("Prepare load failed.", Fail("WaferExchange", "TransferFromArmToStage", "Arm=A"));
+            Assert.Equal("CARRIER1/01", At("EfemRobot.A"));
+            Assert.Null(At("LL1"));
         }
 
         [Fact]

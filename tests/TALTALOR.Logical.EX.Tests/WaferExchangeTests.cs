@@ -58,12 +58,12 @@ namespace TALTALOR.Logical.EX.Tests
         }
 
         [Fact]
-        public void Load_InImperioAutoMode_WithoutTheWaferOrderId_DoesNotAnswer()
+        public void Load_InImperioAutoMode_WithoutTheWaferOrderId_Fails()
         {
             Build("MachineSeries=IMPERIO", "PROCESSSTATE=5", "WaferList=02,03");
             PutWaferIntoLoadLock();
 
-            Assert.Null(Post("WaferExchange", "Load"));
+            Assert.Equal("TM wafer order id do not exist.", Fail("WaferExchange", "Load"));
             Assert.Null(At("PM1"));
         }
 

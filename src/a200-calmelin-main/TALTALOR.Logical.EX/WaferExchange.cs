@@ -277,16 +277,24 @@ namespace TALTALOR.Logical.EX
                         Log.WriteIfEnabled(LogCategory.Error, Name, "PrepareLoad error, error code:{0} ---<<<", result.ErrorCode);
                         response = new Response(e.Request, ResponseCode.Failed, result.ErrorCode);
                     }
-                    result = mEfemExchange.TransferFromArmToStage(armName).WaitForCompletion();
-                    if (!result.Succeeded)
-                    {
-                        Log.Write(LogCategory.Error, Name, result.ErrorCode);
-                        response = new Response(r, ResponseCode.Failed, result.ErrorCode);
-                    }
                     else
                     {
-                        response = new Response(r, ResponseCode.Succeeded, string.Empty);
+                        result = mEfemExchange.TransferFromArmToStage(armName).WaitForCompletion();
+                        if (!result.Succeeded)
+                        {
+                            Log.Write(LogCategory.Error, Name, result.ErrorCode);
+                            response = new Response(r, ResponseCode.Failed, result.ErrorCode);
+                        }
+                        else
+                        {
+                            response = new Response(r, ResponseCode.Succeeded, string.Empty);
+                        }
                     }
+                }
+                else
+                {
+                    Log.Write(LogCategory.Normal, Name, "Material is error");
+                    response = new Response(r, ResponseCode.Failed, "Material State is error");
                 }
 
                 ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);
@@ -407,6 +415,8 @@ namespace TALTALOR.Logical.EX
                 if(wafeOrderID ==0)
                 {
                     Log.WriteIfEnabled(LogCategory.Error, Name, "TM wafer order id do not exist.");
+                    response = new Response(e.Request, ResponseCode.Failed, "TM wafer order id do not exist.");
+                    ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);
                     return;
                 }
                 materialID = CxPath.Combine(carrierID, wafeOrderID.ToString().PadLeft(2, '0'));
@@ -596,6 +606,7 @@ namespace TALTALOR.Logical.EX
             catch (Exception ex)
             {
                 Log.WriteIfEnabled(LogCategory.Error, Name, "CheckWafer Failed:{0} ---<<<", ex.Message);
+                SetModuleState(CustomModuleState.Idle);
                 result = CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "CheckWafer ---<<<");
@@ -679,8 +690,8 @@ namespace TALTALOR.Logical.EX
                     }
 
                 }
-                mOrientationAccomplished = true;
-                if (!(mMachineSeries == MachineSeries.FLEX))
+                mOrientationAccomplished = result.Succeeded;
+                if (!(mMachineSeries == MachineSeries.FLEX) && result.Succeeded)
                     mWaferStage.mZeroRzOrientation.Value = mWaferStage.mWSSensorZeroRz;
                 sw.Stop();
 
@@ -690,6 +701,7 @@ namespace TALTALOR.Logical.EX
             catch (Exception ex)
             {
                 Log.WriteIfEnabled(LogCategory.Error, Name, "Load Failed:{0} ---<<<", ex.Message);
+                SetModuleState(CustomModuleState.Idle);
                 TriggerEventToHost(EventType.WaferLoadFailed, ex.Message);
                 result = CommandResults.Failed(ex.Message);
             }
@@ -831,13 +843,14 @@ namespace TALTALOR.Logical.EX
 
                 }
                 sw.Stop();
-                mOrientationAccomplished = true;
+                mOrientationAccomplished = result.Succeeded;
                 Log.WriteIfEnabled(LogCategory.Perf, Name, string.Format("{0}ms -- CycleRunExchange Total Execute Time", sw.Elapsed.TotalMilliseconds.ToString()));
                 SetModuleState(CustomModuleState.Idle);
             }
             catch (Exception ex)
             {
                 Log.WriteIfEnabled(LogCategory.Error, Name, "CycleRunExchange Failed:{0} ---<<<", ex.Message);
+                SetModuleState(CustomModuleState.Idle);
                 return CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "CycleRunExchange ---<<<");
@@ -873,6 +886,7 @@ namespace TALTALOR.Logical.EX
             catch (Exception ex)
             {
                 Log.WriteIfEnabled(LogCategory.Error, Name, "WaferOrientation Failed:{0} ---<<<", ex.Message);
+                SetModuleState(CustomModuleState.Idle);
                 result = CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "CenteringAndOrientation ---<<<");
@@ -1138,6 +1152,8 @@ namespace TALTALOR.Logical.EX
                     return result;
 
                 result = mWaferStage.WriteVariable(WSVariableType.vacuum_cmd, true).WaitForCompletion();
+                if (result.Failed)
+                    return result;
                 System.Threading.Thread.Sleep(500);
                 result = mWaferStage.AxisMovePosition(Axis.Z, ZOrientationPos).WaitForCompletion();
                 if (result.Failed)
@@ -1293,6 +1309,8 @@ namespace TALTALOR.Logical.EX
                 if (result.Failed)
                     return result;
                 result = mWaferStage.WriteVariable(WSVariableType.vacuum_cmd, false).WaitForCompletion();
+                if (result.Failed)
+                    return result;
                 result = mWaferStage.WriteVariable(WSVariableType.gripper_cmd, true).WaitForCompletion();
                 result = mWaferStage.GripperClose().WaitForCompletion();
                 if (result.Failed)
@@ -1446,7 +1464,8 @@ namespace TALTALOR.Logical.EX
                 }
                 else
                 {
-                    result = mWaferStage.WriteVariable(WSVariableType.gripper_cmd, true).WaitForCompletion();
+                    if (result.Succeeded)
+                        result = mWaferStage.WriteVariable(WSVariableType.gripper_cmd, true).WaitForCompletion();
                     System.Threading.Thread.Sleep(500);
                 }
 
@@ -1534,6 +1553,8 @@ namespace TALTALOR.Logical.EX
                 if (result.Failed)
                     return result;
                 result = mWaferStage.WriteVariable(WSVariableType.vacuum_cmd, false).WaitForCompletion();
+                if (result.Failed)
+                    return result;
                 result = mWaferStage.WriteVariable(WSVariableType.gripper_cmd, true).WaitForCompletion();
                 result = mWaferStage.GripperClose().WaitForCompletion();
                 if (result.Failed)
@@ -1653,6 +1674,8 @@ namespace TALTALOR.Logical.EX
                 if (result.Failed)
                     return result;
                 result = mWaferStage.WriteVariable(WSVariableType.vacuum_cmd, false).WaitForCompletion();
+                if (result.Failed)
+                    return result;
                 result = mWaferStage.WriteVariable(WSVariableType.gripper_cmd, true).WaitForCompletion();
                 System.Threading.Thread.Sleep(500);
 
