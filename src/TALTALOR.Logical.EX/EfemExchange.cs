@@ -24,7 +24,7 @@ namespace TALTALOR.Logical.EX
     /// </summary>
     public partial class EfemExchange : BaseExchange
     {
-        internal readonly IRobot EfemRobot; // EfemRobot也就是上面的机械手，EfemRobot_Inistialnized
+        internal readonly IRobot EfemRobot; // EfemRobot也就是上面的机械手，EfemRobot_Initialize
         private ILoadPort _lp1; // LoadPort1
         private ILoadPort _lp2;
         private ILoadPort _lp3;
@@ -33,7 +33,7 @@ namespace TALTALOR.Logical.EX
         internal readonly List<IProcessModule> processModules;
         internal readonly IList<ILoadPort> LoadPorts;
         internal readonly BaseWaferStage WaferStage; // SubstrateSite(傻放台)
-        public TALTALOR.Common.Base.ComponentsInfo mComponetsInfo;  // mComponentsInfo是config里的配置文件componet
+        public TALTALOR.Common.Base.ComponentsInfo mComponentsInfo;  // mComponentsInfo是config里的配置文件componet
 
         #region 定义service
 
@@ -61,13 +61,13 @@ namespace TALTALOR.Logical.EX
             : base(name)
         {
             //这里的几个参数都是在BaseComponentFactory中通过机械手的名字获取对应模块的机械手，loadport，pm，aligner，waferStage获取到的
-            mComponetsInfo = Global.ComponentsConfig;
+            mComponentsInfo = Global.ComponentsConfig;
             EfemRobot = efemRobot;
             LoadPorts = lps;
             processModules = pms;
-            if (!(mComponetsInfo.BasicMessage.LoadPortNumber < 1)) _lp1 = lps[0];
-            if (!(mComponetsInfo.BasicMessage.LoadPortNumber < 2)) _lp2 = lps[1];
-            if (!(mComponetsInfo.BasicMessage.LoadPortNumber < 3)) _lp3 = lps[2];
+            if (!(mComponentsInfo.BasicMessage.LoadPortNumber < 1)) _lp1 = lps[0];
+            if (!(mComponentsInfo.BasicMessage.LoadPortNumber < 2)) _lp2 = lps[1];
+            if (!(mComponentsInfo.BasicMessage.LoadPortNumber < 3)) _lp3 = lps[2];
             _pm1 = pms[0];
             Aligner = aligners[0];
             WaferStage = waferStage;
@@ -99,16 +99,16 @@ namespace TALTALOR.Logical.EX
         /// <summary>
         /// robot初始化
         /// </summary>
-        public ICommandProxy EfemRobot_Inistialnized()
+        public ICommandProxy EfemRobot_Initialize()
         {
-            return EnqueueCommand(() => PerformEfemRobot_Inistialnized(), "EfemRobot_Inistialnized");
+            return EnqueueCommand(() => PerformEfemRobot_Initialize(), "EfemRobot_Initialize");
         }
 
         /// <summary>
         /// 执行EFEM初始化
         /// </summary>
         /// <returns></returns>
-        private ICommandResult PerformEfemRobot_Inistialnized()
+        private ICommandResult PerformEfemRobot_Initialize()
         {
             //初始化efem命令
             ICommandResult result = ((RR741Robot)EfemRobot).InitializeEfem().WaitForCompletion();
@@ -275,9 +275,9 @@ namespace TALTALOR.Logical.EX
             return FindRobotArm(EfemRobot, Arm);
         }
         //返回模块代理
-        public MaterialLocation FindLocation(string moudle, int slot)
+        public MaterialLocation FindLocation(string module, int slot)
         {
-            return FindSubLocation(moudle, slot);
+            return FindSubLocation(module, slot);
         }
 
         /// <summary>

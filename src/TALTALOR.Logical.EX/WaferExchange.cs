@@ -27,7 +27,7 @@ namespace TALTALOR.Logical.EX
 {
     public partial class WaferExchange : BaseComponent
     {
-        #region Data Mmeber
+        #region Data Member
 
         private ExchangeNotificationState _exchangeNotificationState;
         private BaseWaferStage mWaferStage;
@@ -87,12 +87,12 @@ namespace TALTALOR.Logical.EX
         #endregion
 
         #region Construct
-        public WaferExchange(string name, EfemExchange efemExchange, BaseWaferStage waferStage, PeripheralProxy.FocusSensorProxy fousSensor, MachineSeries machineSeries)
+        public WaferExchange(string name, EfemExchange efemExchange, BaseWaferStage waferStage, PeripheralProxy.FocusSensorProxy focusSensor, MachineSeries machineSeries)
             : base(name)
         {
             mWaferStage = waferStage;
             mEfemExchange = efemExchange;
-            mAutoFocus = fousSensor;
+            mAutoFocus = focusSensor;
             mMachineSeries = machineSeries;
             mCheck = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<bool>("ECS.WS.Check", true);
             mRealAction = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<bool>("ECS.WS.RealAction", false);
@@ -181,7 +181,7 @@ namespace TALTALOR.Logical.EX
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "TransferFromLoadPortToStage", "string load port name, int slot",
                 "Load wafer.", new EventHandler<RequestPostedEventArgs>(TransferFromLoadPortToStage));
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "InistialnizeEfem", "none",
-                "Inistialnize", new EventHandler<RequestPostedEventArgs>(InistialnizeEfem));
+                "Inistialnize", new EventHandler<RequestPostedEventArgs>(InitializeEfem));
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "GetLoadPortWaferSize", "none",
                 "GetLoadPortWaferSize", new EventHandler<RequestPostedEventArgs>(GetLoadPortWaferSize));
 
@@ -197,43 +197,43 @@ namespace TALTALOR.Logical.EX
             Response response = null;
 
             Dictionary<string, string> context = new Dictionary<string, string>();
-            string m_LoadPortName ="LP1";
+            string loadPortName ="LP1";
             try
             {
-                m_LoadPortName = (string)e.Request.Parameters["LoadPort"].GetValue();
+                loadPortName = (string)e.Request.Parameters["LoadPort"].GetValue();
             }
             catch { }
             int waferSize = 300;
             context["WaferSize"] = waferSize.ToString();
             try
             {
-                var waferSizeObject = CimConnectServices.Instance.GetGemVariable(m_LoadPortName + ".WaferSize");
+                var waferSizeObject = CimConnectServices.Instance.GetGemVariable(loadPortName + ".WaferSize");
                 string strWaferSize = waferSizeObject.ToString();
                 if (Int32.TryParse(strWaferSize, out waferSize))
                 {
-                    Log.WriteIfEnabled(LogCategory.Normal, mSource, $"Get {m_LoadPortName}'s WaferSize = {waferSize} " );
+                    Log.WriteIfEnabled(LogCategory.Normal, mSource, $"Get {loadPortName}'s WaferSize = {waferSize} " );
                     context["WaferSize"] = waferSize.ToString();
                     response = new Response(e.Request, ResponseCode.Succeeded, string.Empty, context);
                 }
                 else
                 {
-                    Log.WriteIfEnabled(LogCategory.Normal, mSource, $"Canot parse wafersize of " + m_LoadPortName);
-                    response = new Response(r, ResponseCode.Succeeded, $"Canot parse wafersize of " + m_LoadPortName, context);
+                    Log.WriteIfEnabled(LogCategory.Normal, mSource, $"Canot parse wafersize of " + loadPortName);
+                    response = new Response(r, ResponseCode.Succeeded, $"Canot parse wafersize of " + loadPortName, context);
                 }
             }
             catch (Exception ex)
             {
-                Log.WriteIfEnabled(LogCategory.Normal, mSource, "Canot get GemVariable of " + m_LoadPortName + ".WaferSize");
-                response = new Response(r, ResponseCode.Succeeded, ex.Message+ "Canot get GemVariable of " + m_LoadPortName + ".WaferSize", context);
+                Log.WriteIfEnabled(LogCategory.Normal, mSource, "Canot get GemVariable of " + loadPortName + ".WaferSize");
+                response = new Response(r, ResponseCode.Succeeded, ex.Message+ "Canot get GemVariable of " + loadPortName + ".WaferSize", context);
             }
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);
         }
 
-        private void InistialnizeEfem(object sender, RequestPostedEventArgs e)
+        private void InitializeEfem(object sender, RequestPostedEventArgs e)
         {
             Request r = e.Request;
             Response response = null;
-            var result = mEfemExchange.EfemRobot_Inistialnized().WaitForCompletion();
+            var result = mEfemExchange.EfemRobot_Initialize().WaitForCompletion();
             if (result.Failed)
             {
                 Log.WriteIfEnabled(LogCategory.Error, Name, "InistialnizeEfem error, error code:{0} ---<<<", result.ErrorCode);
@@ -266,10 +266,10 @@ namespace TALTALOR.Logical.EX
             {
                 string armName = ((Cimetrix.Value.AValue)obj).Value;
 
-                Material stageMaterial = mEfemExchange.FindLocation(aligner, alignerSlot).Material;
-                Material ppMaterial = mEfemExchange.FindLocation(pm, pmslot).Material;
+                Material alignerMaterial = mEfemExchange.FindLocation(aligner, alignerSlot).Material;
+                Material pmMaterial = mEfemExchange.FindLocation(pm, pmslot).Material;
                 Material armMaterial = mEfemExchange.FindArm(armName).Material;
-                if(armMaterial != null && ppMaterial == null)
+                if(armMaterial != null && pmMaterial == null)
                 {
                     result = PrepareLoad();
                     if (result.Failed)
@@ -306,10 +306,10 @@ namespace TALTALOR.Logical.EX
             Dictionary<string, Cimetrix.Value.CxValue> parameters = r.Parameters;
             Response response = null;
             ICommandResult result = CommandResults.Failed("Material State is error");
-            Material stageMaterial = mEfemExchange.FindLocation(aligner, alignerSlot).Material;
-            Material ppMaterial = mEfemExchange.FindLocation(pm, pmslot).Material;
+            Material alignerMaterial = mEfemExchange.FindLocation(aligner, alignerSlot).Material;
+            Material pmMaterial = mEfemExchange.FindLocation(pm, pmslot).Material;
             Material armMaterial = mEfemExchange.FindArm("A").Material;
-            if (armMaterial == null && stageMaterial != null && ppMaterial == null)
+            if (armMaterial == null && alignerMaterial != null && pmMaterial == null)
             {
                 result = mEfemExchange.TransferFromAlignerToArm("A").WaitForCompletion();
                 if (result.Failed)
@@ -396,8 +396,8 @@ namespace TALTALOR.Logical.EX
             Request r = null;
             r = e.Request;
             string carrierID = null;
-            int wafeOrderID =-1;
-            string wafeOrderIDSTR = "01";
+            int waferOrderID =-1;
+            string waferOrderIDStr = "01";
             string materialID = null;
 
             if (!mIsManual && mIsIM)
@@ -411,15 +411,15 @@ namespace TALTALOR.Logical.EX
                     waferIdList.Add((string)item.GetValue());
                 }
 
-                wafeOrderID = waferIdList.IndexOf(wafeOrderIDSTR) + 1 ;
-                if(wafeOrderID ==0)
+                waferOrderID = waferIdList.IndexOf(waferOrderIDStr) + 1 ;
+                if(waferOrderID ==0)
                 {
                     Log.WriteIfEnabled(LogCategory.Error, Name, "TM wafer order id do not exist.");
                     response = new Response(e.Request, ResponseCode.Failed, "TM wafer order id do not exist.");
                     ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);
                     return;
                 }
-                materialID = CxPath.Combine(carrierID, wafeOrderID.ToString().PadLeft(2, '0'));
+                materialID = CxPath.Combine(carrierID, waferOrderID.ToString().PadLeft(2, '0'));
                 
                 mMaterial = Substrate.Create(materialID);
             }
@@ -438,7 +438,7 @@ namespace TALTALOR.Logical.EX
                     {
                         ServiceLocator<IMaterialTrackingClientService, MaterialTrackingClientService>.Service.AddMaterialToLocation(mMaterial, "PM1");
                         Substrate.SetCarrierId(mMaterial, carrierID);
-                        Log.WriteIfEnabled(LogCategory.Perf, Name, $"Load -- Create material success, WaferOrderId = {wafeOrderIDSTR}, MaterialID = {materialID}, CarrierID = {carrierID}");
+                        Log.WriteIfEnabled(LogCategory.Perf, Name, $"Load -- Create material success, WaferOrderId = {waferOrderIDStr}, MaterialID = {materialID}, CarrierID = {carrierID}");
                     }
                     catch (Exception ex)
                     {
@@ -914,7 +914,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
 
@@ -933,7 +933,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
 
@@ -991,7 +991,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "PrepareLoadIM ---<<<");
@@ -1087,7 +1087,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "PrepareLoadSS ---<<<");
@@ -1188,7 +1188,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "LoadIM ---<<<");
@@ -1233,7 +1233,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "LoadSS ---<<<");
@@ -1252,7 +1252,7 @@ namespace TALTALOR.Logical.EX
                 double RPos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("swap_r_pos").Value);
                 double RZPos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("swap_rz_pos").Value);
                 double z_unload_up_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_unload_up_pos").Value);
-                double z_unload__pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_unload_pos").Value);
+                double z_unload_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_unload_pos").Value);
                 double z_down_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_down_pos").Value);
                 if (mCheck)
                 {
@@ -1316,7 +1316,7 @@ namespace TALTALOR.Logical.EX
                 if (result.Failed)
                     return result;
                 result = mWaferStage.SetMoveMode(MoveMode.FocusTracking).WaitForCompletion();
-                result = mWaferStage.AxisMovePosition(Axis.Z, z_unload__pos).WaitForCompletion();
+                result = mWaferStage.AxisMovePosition(Axis.Z, z_unload_pos).WaitForCompletion();
                 if (result.Failed)
                     return result;
                 if (mCheck)
@@ -1354,7 +1354,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "PrepareUnLoadIM ---<<<");
@@ -1375,7 +1375,7 @@ namespace TALTALOR.Logical.EX
                 double r_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("swap_r_pos").Value);
                 double rz_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("swap_rz_pos").Value);
                 double z_unload_up_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_unload_up_pos").Value);
-                double z_unload__pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_unload_pos").Value);
+                double z_unload_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_unload_pos").Value);
                 double z_down_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_down_pos").Value);
 
                 bool enableStride = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<bool>("ECS.WS.SWAP_wafer.FDEnableZStrideMoveInWaferExchange", false);
@@ -1416,7 +1416,7 @@ namespace TALTALOR.Logical.EX
                 {
                     new MotionParam(){Ax = Axis.R,Pos=r_pos},
                     new MotionParam(){Ax = Axis.RZ,Pos=rz_pos},
-                    new MotionParam(){Ax = Axis.Z, Pos =z_unload__pos },
+                    new MotionParam(){Ax = Axis.Z, Pos =z_unload_pos },
 
                     };
                 }
@@ -1424,7 +1424,7 @@ namespace TALTALOR.Logical.EX
                 {
                     MotionParam strideUpper = new MotionParam() { Ax = Axis.Z, Pos = strideUpperPosition };
                     MotionParam strideLower = new MotionParam() { Ax = Axis.Z, Pos = strideLowerPosition };
-                    MotionParam zUnloadPos = new MotionParam() { Ax = Axis.Z, Pos = z_unload__pos };
+                    MotionParam zUnloadPos = new MotionParam() { Ax = Axis.Z, Pos = z_unload_pos };
 
                     motionParams = new List<MotionParam>(4)
                 {
@@ -1494,7 +1494,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "PrepareUnLoadSS ---<<<");
@@ -1593,7 +1593,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
             swForCycleRunOnly.Stop();
@@ -1617,7 +1617,7 @@ namespace TALTALOR.Logical.EX
                 double x_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("swap_x_pos").Value);
                 double rz_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("swap_rz_pos").Value);
                 double z_unload_up_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_unload_up_pos").Value);
-                double z_unload__pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_unload_pos").Value);
+                double z_unload_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_unload_pos").Value);
                 double z_down_pos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_down_pos").Value);
                 if (mCheck)
                 {
@@ -1655,7 +1655,7 @@ namespace TALTALOR.Logical.EX
                      new MotionParam(){Ax = Axis.X, Pos = x_pos },
                      new MotionParam(){Ax = Axis.R, Pos = r_pos},
                      new MotionParam(){Ax = Axis.RZ,Pos = rz_pos },
-                     new MotionParam(){Ax = Axis.Z,Pos = z_unload__pos},
+                     new MotionParam(){Ax = Axis.Z,Pos = z_unload_pos},
 
                     };
                 }
@@ -1666,7 +1666,7 @@ namespace TALTALOR.Logical.EX
                 {
                      new MotionParam(){Ax = Axis.R, Pos = r_pos},
                      new MotionParam(){Ax = Axis.RZ,Pos = rz_pos },
-                     new MotionParam(){Ax = Axis.Z,Pos = z_unload__pos},
+                     new MotionParam(){Ax = Axis.Z,Pos = z_unload_pos},
                     };
                 }
 
@@ -1697,7 +1697,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
             swForCycleRunOnly.Stop();
@@ -1732,7 +1732,7 @@ namespace TALTALOR.Logical.EX
             }
             catch (Exception ex)
             {
-                ErorMsg(ex);
+                ErrorMsg(ex);
                 result = CommandResults.Failed(ex.Message);
             }
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "UnLoadIM ---<<<");
@@ -1762,7 +1762,7 @@ namespace TALTALOR.Logical.EX
             double rzPos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("swap_rz_pos").Value);
             double zLoadUpPos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_load_up_pos").Value);
             double zLoadPos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_load_pos").Value);
-            double zoOrientationPos = double.Parse(configBranch.GetParameter("ZOrientationPos").Value);
+            double zOrientationPos = double.Parse(configBranch.GetParameter("ZOrientationPos").Value);
             double rzNotchToZeroOffset = double.Parse(configBranch.GetParameter("RzNotchToZeroOffset").Value);
             int turnOffVentSleepTimeOrientation = int.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("VentOrientationTurnOffTime").Value);
             int turnOffVentSleepTimeUnload = int.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("VentUnloadTurnOffTime").Value);
@@ -1810,7 +1810,7 @@ namespace TALTALOR.Logical.EX
             Stopwatch swForCycleRunOnly2 = new Stopwatch();
             var configBranch = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetBranch("ECS.WS");
             double zLoadPos = double.Parse(configBranch.FindBranch("SWAP_wafer").GetParameter("z_load_pos").Value);       
-            double zoOrientationPos = double.Parse(configBranch.GetParameter("ZOrientationPos").Value);
+            double zOrientationPos = double.Parse(configBranch.GetParameter("ZOrientationPos").Value);
             swForCycleRunOnly.Start();
             if (result.Succeeded)
                 result = mWaferStage.WriteVariable(WSVariableType.vacuum_cmd, false).WaitForCompletion();
@@ -1840,7 +1840,7 @@ namespace TALTALOR.Logical.EX
                 result = mWaferStage.WriteVariable(WSVariableType.vacuum_cmd, true).WaitForCompletion();
             motionParams = new List<MotionParam>(1)
                 {
-                    new MotionParam(){Ax = Axis.Z, Pos=zoOrientationPos},
+                    new MotionParam(){Ax = Axis.Z, Pos=zOrientationPos},
                 };
             if (result.Succeeded)
                 result = mWaferStage.Move2Point(motionParams).WaitForCompletion();
@@ -2123,7 +2123,7 @@ namespace TALTALOR.Logical.EX
                 Global.DVMap["WaferLocation"]);
         }
 
-        private void ErorMsg(COMException ex)
+        private void ErrorMsg(COMException ex)
         {
             string strError = "Error from " + ex.Source + "\n";
             strError = strError + ex.Message + "\n";
@@ -2131,7 +2131,7 @@ namespace TALTALOR.Logical.EX
             Log.WriteIfEnabled(LogCategory.Error, Name, strError);
         }
 
-        private void ErorMsg(Exception ex)
+        private void ErrorMsg(Exception ex)
         {
             string strError = "Error from " + ex.Source + "\n";
             strError = strError + ex.Message + "\n";
