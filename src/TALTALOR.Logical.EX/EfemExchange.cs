@@ -83,13 +83,13 @@ namespace TALTALOR.Logical.EX
         protected override void RegisterNotificationServiceServices()
         {
             //通过参数挂接service的api和方法
-            _efemRobotPick = new Service("Pick", ((IComponent)EfemRobot).Name, "string arm, string station, int slot", "Pick");
+            _efemRobotPick = new Service("Pick", EfemRobot.Name, "string arm, string station, int slot", "Pick");
             _efemRobotPick.RequestPosted += new EventHandler<RequestPostedEventArgs>(EfemRobot_RequestPosted);
-            _efemRobotPlace = new Service("Place", ((IComponent)EfemRobot).Name, "string arm, string station, int slot", "Place");
+            _efemRobotPlace = new Service("Place", EfemRobot.Name, "string arm, string station, int slot", "Place");
             _efemRobotPlace.RequestPosted += new EventHandler<RequestPostedEventArgs>(EfemRobot_RequestPosted);
-            _efemRobotSwap = new Service("Swap", ((IComponent)EfemRobot).Name, "string arm, string station, int slot", "Swap");
+            _efemRobotSwap = new Service("Swap", EfemRobot.Name, "string arm, string station, int slot", "Swap");
             _efemRobotSwap.RequestPosted += new EventHandler<RequestPostedEventArgs>(EfemRobot_RequestPosted);
-            _efemRobotTran = new Service("Tran", ((IComponent)EfemRobot).Name, "string arm, string source station, int source slot, string target station, int target slot", "Tran");
+            _efemRobotTran = new Service("Tran", EfemRobot.Name, "string arm, string source station, int source slot, string target station, int target slot", "Tran");
             _efemRobotTran.RequestPosted += new EventHandler<RequestPostedEventArgs>(EfemRobot_Tran);
 
 
@@ -136,7 +136,7 @@ namespace TALTALOR.Logical.EX
             if (result.Failed) return LogError(LogCategory.ERROR, Name, result.ErrorCode);
             else
             {
-                result = PerformPlace(EfemRobot, "A", "Aligner", 1);
+                result = PerformPlace(EfemRobot, "A", aligner, alignerSlot);
                 if (result.Failed) return LogError(LogCategory.ERROR, Name, result.ErrorCode);
                 else
                 {
@@ -177,7 +177,7 @@ namespace TALTALOR.Logical.EX
         /// <returns></returns>
         private ICommandResult PerformTransferFromAlignerToLoadPort(string loadportName, int slot)
         {
-            ICommandResult result = PerformPick(EfemRobot, "A", "Aligner", 1);
+            ICommandResult result = PerformPick(EfemRobot, "A", aligner, alignerSlot);
             if (result.Failed) return LogError(LogCategory.ERROR, Name, result.ErrorCode);
             else
             {
@@ -195,9 +195,7 @@ namespace TALTALOR.Logical.EX
 
         private ICommandResult PerformTransferFromArmToStage(string Arm)
         {
-            string cc = "LL1";
-            int slot = 1;
-            ICommandResult result = PerformPlace(EfemRobot, Arm, cc, slot);
+            ICommandResult result = PerformPlace(EfemRobot, Arm, pm, pmslot);
             if (result.Failed) return LogError(LogCategory.ERROR, Name, result.ErrorCode);
             else
             {
@@ -305,7 +303,7 @@ namespace TALTALOR.Logical.EX
             {
                 module = Aligner;
             }
-            else if (((IComponent)EfemRobot).Name == station)
+            else if (EfemRobot.Name == station)
             {
                 module = EfemRobot;
             }

@@ -193,7 +193,6 @@ namespace TALTALOR.Logical.EX
         private void GetLoadPortWaferSize(object sender, RequestPostedEventArgs e)
         {
             Request r = e.Request;
-            Dictionary<string, Cimetrix.Value.CxValue> parameters = r.Parameters;
             Response response = null;
 
             Dictionary<string, string> context = new Dictionary<string, string>();
@@ -303,7 +302,6 @@ namespace TALTALOR.Logical.EX
         private void TransferFromAlignerToStage(object sender, RequestPostedEventArgs e)
         {
             Request r = e.Request;
-            Dictionary<string, Cimetrix.Value.CxValue> parameters = r.Parameters;
             Response response = null;
             ICommandResult result = CommandResults.Failed("Material State is error");
             Material alignerMaterial = mEfemExchange.FindLocation(aligner, alignerSlot).Material;
@@ -371,8 +369,7 @@ namespace TALTALOR.Logical.EX
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "CheckWafer --->>>");
 
             Response response = null;
-            Request r = null;
-            r = e.Request;
+            Request r = e.Request;
             ICommandResult result = CheckWafer();
             if (result.Failed)
             {
@@ -393,8 +390,7 @@ namespace TALTALOR.Logical.EX
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "Load --->>>");
 
             Response response = null;
-            Request r = null;
-            r = e.Request;
+            Request r = e.Request;
             string carrierID = null;
             int waferOrderID =-1;
             string waferOrderIDStr = "01";
@@ -456,8 +452,7 @@ namespace TALTALOR.Logical.EX
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "Unload --->>>");
             ICommandResult result = CommandResults.Succeeded;
             Response response = null;
-            Request r = null;
-            r = e.Request;
+            Request r = e.Request;
             result = Unload();
             if (result.Failed)
             {
@@ -479,8 +474,7 @@ namespace TALTALOR.Logical.EX
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "PrepareLoad --->>>");
             ICommandResult result = CommandResults.Succeeded;
             Response response = null;
-            Request r = null;
-            r = e.Request;
+            Request r = e.Request;
             result = PrepareLoad();
             if (result.Failed)
             {
@@ -501,8 +495,7 @@ namespace TALTALOR.Logical.EX
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "PrepareUnload --->>>");
             ICommandResult result = CommandResults.Succeeded;
             Response response = null;
-            Request r = null;
-            r = e.Request;
+            Request r = e.Request;
             result = PrepareUnload();
             if (result.Failed)
             {
@@ -524,8 +517,7 @@ namespace TALTALOR.Logical.EX
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "CycleRunExchange --->>>");
             ICommandResult result = null;
             Response response = null;
-            Request r = null;
-            r = e.Request;
+            Request r = e.Request;
             result = CycleRunExchange();
             if (result.Failed)
             {
@@ -547,8 +539,7 @@ namespace TALTALOR.Logical.EX
 
             ICommandResult result = CommandResults.Succeeded;
             Response response = null;
-            Request r = null;
-            r = e.Request;
+            Request r = e.Request;
             mUICallOrientation = true;
             mOrientationAccomplished = false;
             result = WaferOrientation();
@@ -1273,7 +1264,7 @@ namespace TALTALOR.Logical.EX
                     {
                         if (vStatus.WaferUnLoadPosExist && vStatus.GripperClose)
                         {
-                            if (Math.Abs((double)(mWaferStage.mZActualPosition.Value) - z_down_pos) < Convert.ToDouble(0.1))
+                            if (Math.Abs((double)(mWaferStage.mZActualPosition.Value) - z_down_pos) < 0.1)
                             {
                                 Log.WriteIfEnabled(LogCategory.Production, Name, "It is already in unload status!");
                                 return result;
@@ -1392,7 +1383,7 @@ namespace TALTALOR.Logical.EX
                     {
                         if (result.Succeeded)
                             result = mWaferStage.AxisFeedBackPosition(Axis.Z).WaitForCompletion();
-                        if (Math.Abs((double)(mWaferStage.mZActualPosition.Value) - z_down_pos) < Convert.ToDouble(0.1))
+                        if (Math.Abs((double)(mWaferStage.mZActualPosition.Value) - z_down_pos) < 0.1)
                         {
                             Log.WriteIfEnabled(LogCategory.Production, Name, "It is already in unload status!");
                             return result;
@@ -1630,7 +1621,7 @@ namespace TALTALOR.Logical.EX
                     else
                     {
                         result = mWaferStage.AxisFeedBackPosition(Axis.Z).WaitForCompletion();
-                        if (Math.Abs((double)(mWaferStage.mZActualPosition.Value) - z_down_pos) < Convert.ToDouble(0.1))
+                        if (Math.Abs((double)(mWaferStage.mZActualPosition.Value) - z_down_pos) < 0.1)
                         {
                             Log.WriteIfEnabled(LogCategory.Production, Name, "It is already in unload status!");
                             return result;
@@ -1742,7 +1733,6 @@ namespace TALTALOR.Logical.EX
         {
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "UnLoadSS --->>>");
             ICommandResult result = CommandResults.Succeeded;
-            WaferStageStatus vStatus = new WaferStageStatus();
             result = StatusCheckAfterExchange();
             Log.WriteIfEnabled(LogCategory.DevCheckpoint, Name, "UnLoadSS ---<<<");
             return result;
@@ -1751,7 +1741,6 @@ namespace TALTALOR.Logical.EX
         private ICommandResult CenteringAndOrientationIM()
         {
             ICommandResult result = CommandResults.Succeeded;
-            WaferStageStatus vStatus = new WaferStageStatus();
             Stopwatch swForCycleRunOnly = new Stopwatch();
             Stopwatch swForCycleRunOnly2 = new Stopwatch();
             if (mOrientationAccomplished)
@@ -1805,7 +1794,6 @@ namespace TALTALOR.Logical.EX
         private ICommandResult RetryOrientation()
         {
             ICommandResult result = CommandResults.Succeeded;
-            WaferStageStatus vStatus = new WaferStageStatus();
             Stopwatch swForCycleRunOnly = new Stopwatch();
             Stopwatch swForCycleRunOnly2 = new Stopwatch();
             var configBranch = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetBranch("ECS.WS");
