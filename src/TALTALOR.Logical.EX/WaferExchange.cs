@@ -265,7 +265,6 @@ namespace TALTALOR.Logical.EX
             {
                 string armName = ((Cimetrix.Value.AValue)obj).Value;
 
-                Material alignerMaterial = mEfemExchange.FindLocation(aligner, alignerSlot).Material;
                 Material pmMaterial = mEfemExchange.FindLocation(pm, pmslot).Material;
                 Material armMaterial = mEfemExchange.FindArm(armName).Material;
                 if(armMaterial != null && pmMaterial == null)
